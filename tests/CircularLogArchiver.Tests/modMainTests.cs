@@ -1,0 +1,53 @@
+using System;
+using Xunit;
+
+namespace CircularLogArchiver.Tests
+{
+	// Runs the built program as its users do, with a temporary log folder
+	public class modMainTests : IDisposable
+	{
+		private static readonly string strTestBin = AppContext.BaseDirectory;
+		private static readonly string strRoot = System.IO.Path.GetFullPath(System.IO.Path.Combine(strTestBin, "..", "..", "..", "..", ".."));
+		private static readonly string strProgram = System.IO.Path.Combine(strRoot, "src", "Server", System.IO.Path.GetRelativePath(System.IO.Path.Combine(strRoot, "tests", "CircularLogArchiver.Tests"), strTestBin), "CircularLogArchiver.dll");
+		private readonly string strLogPath = System.IO.Directory.CreateTempSubdirectory("cla").FullName;
+
+		public void Dispose()
+		{
+			System.IO.Directory.Delete(strLogPath, true);
+		}
+
+		private static string Run(string strWorkingDirectory, params string[] strArgs)
+		{
+			System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo("dotnet");
+			psi.WorkingDirectory = strWorkingDirectory;
+			psi.RedirectStandardOutput = true;
+			psi.ArgumentList.Add(strProgram);
+			foreach (string strArg in strArgs)
+			{
+				psi.ArgumentList.Add(strArg);
+			}
+			using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi))
+			{
+				string strOutput = p.StandardOutput.ReadToEnd();
+				p.WaitForExit();
+				return strOutput;
+			}
+		}
+
+		[Fact]
+		public void ReportsSettingsAndUsage()
+		{
+			string strOutput = Run(strLogPath, "/LP:" + strLogPath, "/LE:*.txt", "/AI:X", "/AOT:abc", "/DAOT:7", "/DOT:9");
+
+			Assert.Contains("GO=False\n", strOutput);
+			Assert.Contains("Log Path=" + strLogPath + "\n", strOutput);
+			Assert.Contains("Log Extention=*.txt\n", strOutput);
+			Assert.Contains("Archive Interval=Months\n", strOutput);
+			Assert.Contains("Archive Older Than=0\n", strOutput);
+			Assert.Contains("Don't Archive Older Than=7\n", strOutput);
+			Assert.Contains("Delete Older Than=9\n", strOutput);
+			Assert.Contains("Usage   : CircularLogArchiver.exe GO", strOutput);
+			Assert.Contains("7z.exe and 7z.dll must be in %System32%", strOutput);
+		}
+	}
+}
