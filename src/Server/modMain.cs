@@ -130,7 +130,7 @@ namespace CircularLogArchiver
 			Console.WriteLine("Delete Older Than=" + Conversions.ToString(intDeleteOlderThan));
 			Console.WriteLine("");
 
-            if (System.IO.File.Exists(Environment.SystemDirectory + @"\7z.exe") & System.IO.File.Exists(Environment.SystemDirectory + @"\7z.dll"))
+            if (System.IO.File.Exists(System.IO.Path.Combine(Environment.SystemDirectory, "7z.exe")) & System.IO.File.Exists(System.IO.Path.Combine(Environment.SystemDirectory, "7z.dll")))
             {
                 if (System.IO.Directory.Exists(strLogPath))
                 {
@@ -139,7 +139,7 @@ namespace CircularLogArchiver
                         string[] strFiles = System.IO.Directory.GetFiles(strLogPath);
                         foreach (string strFile in strFiles)
                         {
-                            string[] strFileArray = strFile.Split('\\');
+                            string[] strFileArray = strFile.Split(System.IO.Path.DirectorySeparatorChar);
                             string strTempFile = strFileArray[strFileArray.GetUpperBound(0)];
                             // Figure out what to do with this file
                             if (FileAgeIn(strFile, strLogInterval) >= intArchiveOlderThan & FileAgeIn(strFile, strLogInterval) < intDontArchiveOlderThan)
@@ -148,7 +148,7 @@ namespace CircularLogArchiver
                                 {
                                     // Archive file
                                     Console.WriteLine("Archiving\t" + strTempFile);
-                                    string strProc = Conversions.ToString(StartProcess("7z.exe", "u \"" + strLogPath + "\\" + ArchiveName(strFile, strLogInterval) + "\" \"" + strFile + "\"", Environment.SystemDirectory, true, true));
+                                    string strProc = Conversions.ToString(StartProcess("7z.exe", "u \"" + System.IO.Path.Combine(strLogPath, ArchiveName(strFile, strLogInterval)) + "\" \"" + strFile + "\"", Environment.SystemDirectory, true, true));
                                     try
                                     {
                                         if (Conversion.Val(strProc) == 0)

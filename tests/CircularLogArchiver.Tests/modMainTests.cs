@@ -8,12 +8,21 @@ namespace CircularLogArchiver.Tests
 	{
 		private static readonly string strTestBin = AppContext.BaseDirectory;
 		private static readonly string strRoot = System.IO.Path.GetFullPath(System.IO.Path.Combine(strTestBin, "..", "..", "..", "..", ".."));
+		private static readonly string strStubs = System.IO.Path.Combine(strRoot, "stubs");
 		private static readonly string strProgram = System.IO.Path.Combine(strRoot, "src", "Server", System.IO.Path.GetRelativePath(System.IO.Path.Combine(strRoot, "tests", "CircularLogArchiver.Tests"), strTestBin), "CircularLogArchiver.dll");
 		private readonly string strLogPath = System.IO.Directory.CreateTempSubdirectory("cla").FullName;
 
 		public void Dispose()
 		{
 			System.IO.Directory.Delete(strLogPath, true);
+		}
+
+		private string MakeFile(string strName, DateTime tmpLastWrite)
+		{
+			string strFile = System.IO.Path.Combine(strLogPath, strName);
+			System.IO.File.WriteAllText(strFile, strName);
+			System.IO.File.SetLastWriteTime(strFile, tmpLastWrite);
+			return strFile;
 		}
 
 		private static string Run(string strWorkingDirectory, params string[] strArgs)
@@ -48,6 +57,38 @@ namespace CircularLogArchiver.Tests
 			Assert.Contains("Delete Older Than=9\n", strOutput);
 			Assert.Contains("Usage   : CircularLogArchiver.exe GO", strOutput);
 			Assert.Contains("7z.exe and 7z.dll must be in %System32%", strOutput);
+		}
+
+		[Fact]
+		public void DeletesExpiredLogsAndArchives()
+		{
+			DateTime tmpOld = DateTime.Now.AddMonths(-5);
+			string strOldLog = MakeFile("old.log", tmpOld);
+			string strOldZip = MakeFile("CLA (2020-01).zip", tmpOld);
+			string strNotes = MakeFile("notes.txt", tmpOld);
+			string strFreshLog = MakeFile("fresh.log", DateTime.Now);
+
+			string strOutput = Run(strStubs, "GO", "/LP:" + strLogPath, "/AOT:1", "/DAOT:3", "/DOT:3");
+
+			Assert.False(System.IO.File.Exists(strOldLog));
+			Assert.False(System.IO.File.Exists(strOldZip));
+			Assert.Contains("Deleting\told.log\n", strOutput);
+			Assert.Contains("Deleting\tCLA (2020-01).zip\n", strOutput);
+			Assert.True(System.IO.File.Exists(strNotes));
+			Assert.True(System.IO.File.Exists(strFreshLog));
+			Assert.Contains("Ignoring\tfresh.log\n", strOutput);
+		}
+
+		[Fact]
+		public void ChecksGoAndLogPathBeforeWork()
+		{
+			string strNoGo = Run(strStubs, "/LP:" + strLogPath);
+			string strNoPath = Run(strStubs, "GO", "/LP:" + System.IO.Path.Combine(strLogPath, "missing"));
+
+			Assert.Contains("Usage   :", strNoGo);
+			Assert.Contains("GO must be specified", strNoGo);
+			Assert.Contains("Usage   :", strNoPath);
+			Assert.Contains("Log Path does not exist", strNoPath);
 		}
 	}
 }
