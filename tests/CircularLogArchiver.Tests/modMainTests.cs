@@ -25,6 +25,15 @@ namespace CircularLogArchiver.Tests
 			return strFile;
 		}
 
+		private void AssertArchived(string strLog, string strArchive)
+		{
+			Assert.False(System.IO.File.Exists(System.IO.Path.Combine(strLogPath, strLog)));
+			using (System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(System.IO.Path.Combine(strLogPath, strArchive)))
+			{
+				Assert.NotNull(zip.GetEntry(strLog));
+			}
+		}
+
 		private static string Run(string strWorkingDirectory, params string[] strArgs)
 		{
 			System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo("dotnet");
@@ -89,6 +98,30 @@ namespace CircularLogArchiver.Tests
 			Assert.Contains("GO must be specified", strNoGo);
 			Assert.Contains("Usage   :", strNoPath);
 			Assert.Contains("Log Path does not exist", strNoPath);
+		}
+
+		[Fact]
+		public void ArchivesLogsByMonthAndDay()
+		{
+			DateTime tmpA = DateTime.Now.AddMonths(-2);
+			DateTime tmpB = DateTime.Now.AddMonths(-1);
+			MakeFile("a.log", tmpA);
+			MakeFile("b.log", tmpB);
+			string strText = MakeFile("c.txt", tmpA);
+
+			Run(strStubs, "GO", "/LP:" + strLogPath, "/AI:M", "/AOT:1", "/DAOT:3");
+
+			AssertArchived("a.log", "CLA (" + tmpA.ToString("yyyy-MM") + ").zip");
+			AssertArchived("b.log", "CLA (" + tmpB.ToString("yyyy-MM") + ").zip");
+			Assert.True(System.IO.File.Exists(strText));
+
+			// DateDiff counts whole 24-hour days: this log is 2 days old
+			DateTime tmpD = DateTime.Now.AddDays(-2);
+			MakeFile("d.log", tmpD);
+
+			Run(strStubs, "GO", "/LP:" + strLogPath, "/AI:D", "/AOT:1", "/DAOT:5");
+
+			AssertArchived("d.log", "CLA (" + tmpD.ToString("yyyy-MM-dd") + ").zip");
 		}
 	}
 }
