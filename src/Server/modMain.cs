@@ -84,6 +84,11 @@ namespace CircularLogArchiver
 				{
 					strLogPath = Environment.CurrentDirectory;
 				}
+				// Log Extention
+				if (string.IsNullOrEmpty(strLogExtention))
+				{
+					strLogExtention = "*.log";
+				}
 				// Log Interval
 				switch (strLogInterval.ToUpper())
 				{
@@ -238,7 +243,7 @@ namespace CircularLogArchiver
 
 		public static int StartProcess(string strFileName, string strArguments, string strWorkingDirectory, bool blnHidden, bool blnWaitForExit)
 		{
-			System.Diagnostics.Process p = new System.Diagnostics.Process();
+			using System.Diagnostics.Process p = new System.Diagnostics.Process();
 			int intRet = default;
 			try
 			{
