@@ -153,10 +153,10 @@ namespace CircularLogArchiver
                                 {
                                     // Archive file
                                     Console.WriteLine("Archiving\t" + strTempFile);
-                                    string strProc = Conversions.ToString(StartProcess("7z.exe", "u \"" + System.IO.Path.Combine(strLogPath, ArchiveName(strFile, strLogInterval)) + "\" \"" + strFile + "\"", Environment.SystemDirectory, true, true));
+                                    int intProc = StartProcess("7z.exe", "u \"" + System.IO.Path.Combine(strLogPath, ArchiveName(strFile, strLogInterval)) + "\" \"" + strFile + "\"", Environment.SystemDirectory, true, true);
                                     try
                                     {
-                                        if (Conversion.Val(strProc) == 0)
+                                        if (intProc == 0)
                                         {
                                             Console.WriteLine("Deleting\t" + strTempFile);
                                             System.IO.File.Delete(strFile);
