@@ -174,7 +174,7 @@ namespace CircularLogArchiver
                             }
                             else if (FileAgeIn(strFile, strLogInterval) >= intDeleteOlderThan)
                             {
-                                if (strFile.EndsWith(strLogExtention.Substring(1)) | (strTempFile.StartsWith(@"CLA") & strFile.EndsWith(".zip")))
+                                if (strFile.EndsWith(strLogExtention.Substring(1)) | (strTempFile.StartsWith("CLA") & strFile.EndsWith(".zip")))
                                 {
                                     // Delete file
                                     try
@@ -209,7 +209,7 @@ namespace CircularLogArchiver
             else
             {
                 ShowUsage();
-                Console.WriteLine(@"7z.exe and 7z.dll must be in %System32%");
+                Console.WriteLine("7z.exe and 7z.dll must be in %System32%");
             }
             
             
